@@ -1,11 +1,12 @@
 using eStation.Common.Data;
 using System.Device.Gpio;
+using System.Device.Gpio.Drivers;
 
 namespace eStation.Common.Controller
 {
     public class GPIOController
     {
-        private readonly GpioController _gpio = new();
+        private readonly GpioController _gpio = new(new SysFsDriver());
 
         public GpioController Gpio { get => _gpio; }
 

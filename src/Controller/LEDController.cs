@@ -1,6 +1,6 @@
 using eStation.Common.Data;
 using eStation.Common.Enum;
-using Iot.Device.Tm1637;
+using Iot.Device.Tm16xx;
 using System.Device.Gpio;
 
 namespace eStation.Common.Controller
@@ -18,11 +18,11 @@ namespace eStation.Common.Controller
         {
             _gpio = gpio;
             _led = new Tm1637(DeviceInfo.I2CClk, DeviceInfo.I2CDio,
-                PinNumberingScheme.Logical, _gpio.Gpio, true)
+                _gpio.Gpio, true)
             {
                 ScreenOn = true,
             };
-            _led.Display(0, GetCharacter(_display[0]));
+            _led.Display((byte)0, GetCharacter(_display[0]));
             _led.Display(1, GetCharacter(_display[1]));
             _led.Display(2, GetCharacter(_display[2]));
             _led.Display(3, GetCharacter(_display[3]));
@@ -155,7 +155,7 @@ namespace eStation.Common.Controller
                     return;
                 }
                 _displayPrev = _display;
-                _led.Display(0, GetCharacter(_display[0]));
+                _led.Display((byte)0, GetCharacter(_display[0]));
                 _led.Display(1, GetCharacter(_display[1]));
                 _led.Display(2, GetCharacter(_display[2]));
                 _led.Display(3, GetCharacter(_display[3]));

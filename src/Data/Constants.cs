@@ -1,3 +1,5 @@
+using MessagePack;
+using MessagePack.Resolvers;
 using System.Text.Json;
 
 namespace eStation.Common.Data
@@ -14,5 +16,8 @@ namespace eStation.Common.Data
             PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
             PropertyNameCaseInsensitive = true
         };
+
+        public static readonly MessagePackSerializerOptions OptionPack = MessagePackSerializerOptions.Standard
+            .WithResolver(CompositeResolver.Create(GeneratedMessagePackResolver.Instance, StandardResolver.Instance));
     }
 }

@@ -1,0 +1,6 @@
+namespace eStation.Common.Helper
+{
+    public static class JsonHelper
+    {
+    }
+}
