@@ -90,8 +90,7 @@ namespace eStation.Common.Controller
                         if (_processBuffer.Count == 0) { break; }
 
                         var result = SPResult.Unknow;
-                        // With fewer than 8 bytes the result stays Unknow, so the code below drops
-                        // up to 8 bytes, even part of a frame that is still arriving.
+                        if (_processBuffer.Count < 8) { break; }
                         if (_processBuffer.Count >= 8)
                         {
                             // When the header does not match, only one byte is dropped, so the
