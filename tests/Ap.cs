@@ -38,6 +38,8 @@ public sealed class Ap : IAsyncDisposable
     {
         if (fresh)
             Reset();
+        foreach (var log in Directory.GetFiles("/root/logs"))
+            File.Delete(log);
         File.WriteAllText(Path.Combine(Run, "ipc.log"), "");
         File.WriteAllText(Path.Combine(Run, "reboot.log"), "");
         foreach (var name in Directory.GetFileSystemEntries(Path.Combine(Run, "ports")).Select(Path.GetFileName))
@@ -83,6 +85,9 @@ public sealed class Ap : IAsyncDisposable
     }
 
     public static string Text(string path) => File.Exists(path) ? File.ReadAllText(path) : "";
+
+    public static string Logs() => string.Concat(Directory.GetFiles("/root/logs").Select(x =>
+        new StreamReader(new FileStream(x, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)).ReadToEnd()));
 
     public static Peer Port(string name)
     {
