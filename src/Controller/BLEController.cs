@@ -134,7 +134,7 @@ namespace eStation.Common.Controller
                                 continue;
                             }
                             SendFlag = buffer[4];
-                            if (SendFlag == 0x01)
+                            if (SendFlag == BleAckCode.Ok)
                             {
                                 SendTry = 0;
                                 SendCache.Dequeue();

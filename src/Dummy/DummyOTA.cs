@@ -102,7 +102,7 @@ namespace eStation.Common.Dummy
                     return;
                 }
                 Log.Information("[OTA]Download_OK");
-                await BashHelper.Curl(ota.DownloadUrl);
+                await BashHelper.Curl(ota.ConfirmUrl);
                 if (isAp)
                 {
                     await BashHelper.Reboot();
