@@ -48,7 +48,7 @@ cp "$run/etc/network/interfaces.default" "$run/etc/network/interfaces"
 printf 'server 127.0.0.1 iburst\n' >"$run/etc/ntp.conf.default" && cp "$run/etc/ntp.conf.default" "$run/etc/ntp.conf"
 
 args=(--ro-bind / / --dev /dev --dev-bind /dev/pts /dev/pts --proc /proc --unshare-pid --die-with-parent
-  --bind "$repo" "$repo" --bind "$run" "$run" --bind "$run/tmp" /tmp
+  --bind "$run/tmp" /tmp --bind "$repo" "$repo" --bind "$run" "$run" --chdir "$PWD"
   --tmpfs /sys/class --ro-bind /sys/class/net /sys/class/net --bind "$run/gpio" /sys/class/gpio
   --tmpfs /root --tmpfs /etc)
 for f in /etc/*; do
