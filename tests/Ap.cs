@@ -1,5 +1,7 @@
 using System.Diagnostics;
 using System.Text.Json.Nodes;
+using eStation.Common.Data;
+using eStation.Common.Entity;
 using eStation.Common.Enum;
 
 namespace eStation.Tests;
@@ -17,6 +19,7 @@ public sealed class Ap : IAsyncDisposable
     public Broker Broker { get; private set; } = null!;
     readonly List<(string Topic, ClientCode Code, object? Body)> _messages = new();
     Process _process = null!;
+    string _type = "";
 
     /// <summary>Lays the device as new, with the given heartbeat in seconds.</summary>
     public static void Reset(int heartbeat = 2)
@@ -44,7 +47,7 @@ public sealed class Ap : IAsyncDisposable
         File.WriteAllText(Path.Combine(Run, "reboot.log"), "");
         foreach (var name in Directory.GetFileSystemEntries(Path.Combine(Run, "ports")).Select(Path.GetFileName))
             Port(name!).Clear();
-        var ap = new Ap();
+        var ap = new Ap { _type = type };
         await ap.StartBroker();
         ap._process = Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "eStation"), type))!;
         return ap;
@@ -70,6 +73,16 @@ public sealed class Ap : IAsyncDisposable
         T? found = default;
         await Until(() => (found = All<T>(code).FirstOrDefault(x => match?.Invoke(x) ?? true)) != null, seconds, $"no {code} message");
         return found!;
+    }
+
+    /// <summary>The Register message, once the AP has opened its serial ports and asked their versions.</summary>
+    public async Task<ApReportFull> Registered()
+    {
+        var register = await WaitFor<ApReportFull>(ClientCode.Register);
+        if (_type.StartsWith("AP05"))
+            foreach (var name in new[] { "sWK0", "sWK1", "S0", "S4" })
+                await Port(name).WaitFor(Protocol.CMD_VER_B);
+        return register;
     }
 
     public Task Send<T>(string id, ServerCode code, T body) => Broker.Publish($"/estation/{id}/recv", code, body);

@@ -23,7 +23,7 @@ public class DeviceTests
     public async Task ConfigFromServerWritesSettingsNtpAndInterfacesAndRebootsButNotWhenMalformed()
     {
         await using var ap = await Ap.Start("AP06");
-        var register = await ap.WaitFor<ApReportFull>(ClientCode.Register);
+        var register = await ap.Registered();
         var config = new ApConfig { Server = "127.0.0.1:1883", AutoIP = false, LocalIP = "192.0.2.300", Subnet = "255.255.255.0", Gateway = "192.0.2.1", Heartbeat = 9 };
         await ap.Send(register.ID, ServerCode.Configure, config);
         await Task.Delay(1500);
@@ -42,7 +42,7 @@ public class DeviceTests
     public async Task ResetButtonHeldFiveSecondsRestoresDefaultsAndRebootsButNotWhenReleasedSooner()
     {
         await using var ap = await Ap.Start("AP06");
-        await ap.WaitFor<ApReportFull>(ClientCode.Register);
+        await ap.Registered();
         foreach (var file in new[] { "/root/estation/appsettings.json", "/etc/network/interfaces", "/etc/ntp.conf" })
             File.WriteAllText(file, "changed");
         File.WriteAllText("/sys/class/gpio/gpio3/value", "0");
@@ -95,7 +95,7 @@ public class DeviceTests
     {
         using var files = new Files();
         await using var ap = await Ap.Start("AP06");
-        var id = (await ap.WaitFor<ApReportFull>(ClientCode.Register)).ID;
+        var id = (await ap.Registered()).ID;
         await ap.Send(id, ServerCode.Download, new OTAData { DownloadUrl = Files.Url + "ap", ConfirmUrl = Files.Url + "confirm1", Type = 0, Name = "ap.tar", MD5 = Files.Md5 });
         await Ap.Until(() => files.Count("/confirm1") == 1 && Reboots() == 1);
         Assert.Equal(Files.Body, File.ReadAllBytes("/root/update/ap.tar"));
@@ -111,7 +111,7 @@ public class DeviceTests
     {
         using var files = new Files();
         await using var ap = await Ap.Start("AP06");
-        var id = (await ap.WaitFor<ApReportFull>(ClientCode.Register)).ID;
+        var id = (await ap.Registered()).ID;
         await ap.Send(id, ServerCode.OTA, new OTADataV2 { DownloadUrl = Files.Url + "bad", ConfirmUrl = Files.Url + "confirm", Type = 0, Name = "../estation/x", MD5 = Files.Md5 });
         await ap.Send(id, ServerCode.Download, new OTAData { DownloadUrl = Files.Url + "fw", ConfirmUrl = Files.Url + "confirm", Type = 2, Name = "fw.bin", MD5 = new string('0', 32) });
         await Ap.Until(() => files.Count("/fw") == 3);
@@ -144,7 +144,7 @@ public class DeviceTests
     public async Task BleTakesConfigInAckedPacketsAndAnswersAQuery()
     {
         await using var ap = await Ap.Start("AP05");
-        var register = await ap.WaitFor<ApReportFull>(ClientCode.Register);
+        var register = await ap.Registered();
         var phone = Ap.Port("S1");
         await Task.Delay(1000);
         phone.Clear();

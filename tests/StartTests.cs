@@ -16,7 +16,7 @@ public class StartTests
         ApReportFull first;
         await using (var ap = await Ap.Start(type))
         {
-            first = await ap.WaitFor<ApReportFull>(ClientCode.Register);
+            first = await ap.Registered();
             Assert.Matches("^[0-9A-F]{12}$", first.ID);
             Assert.Equal(first.ID, first.Infor.ID);
             Assert.Equal(first.ID, first.Infor.MAC.Replace(":", "").ToUpper());
@@ -25,7 +25,7 @@ public class StartTests
         }
         await using (var ap = await Ap.Start(type, fresh: false))
         {
-            var second = await ap.WaitFor<ApReportFull>(ClientCode.Register);
+            var second = await ap.Registered();
             Assert.Equal((first.ID, first.Infor.FirstTime), (second.ID, second.Infor.FirstTime));
         }
     }
@@ -46,7 +46,7 @@ public class StartTests
     public async Task LedsShowConnectThenDisconnectWhenTheBrokerIsGone()
     {
         await using var ap = await Ap.Start("AP06");
-        await ap.WaitFor<ApReportFull>(ClientCode.Register);
+        await ap.Registered();
         string Leds() => string.Concat(new[] { 106, 117, 114 }.Select(x => Ap.Text($"/sys/class/gpio/gpio{x}/value").Trim()));
         await Ap.Until(() => Leds() == "001", what: "Connect pattern");
         await ap.Broker.DisposeAsync();
@@ -59,7 +59,7 @@ public class StartTests
     public async Task TagHeartbeatsReachTheNextHeartbeatAlsoWhenSplit()
     {
         await using var ap = await Ap.Start("AP05");
-        await ap.WaitFor<ApReportFull>(ClientCode.Register);
+        await ap.Registered();
         byte[] Frame(byte tag) => new byte[] { 0x24, 0x24, 0x24, 0x24, 0x24, 0x24, 0x42, 0, 0x30, 0x11, 0x22, 0x33, 0x44, tag, 0xC8, 5, 11, 0xF0, 30, 7, 0, 1, 0xF0, 0x12, 0x34, 0x2A, 3, 4 };
         var port = Ap.Port("sWK0");
         port.Write(Frame(0x55));
@@ -79,13 +79,13 @@ public class StartTests
         var body = "AABBCCDDEEFF".PadRight(56, '0') + "323032342D30" + new string('0', 16) + "312D30315631" + new string('0', 16) + "2E322E303033";
         await using (var ap = await Ap.Start("AP05"))
         {
-            await ap.WaitFor<ApReportFull>(ClientCode.Register);
+            await ap.Registered();
             Ap.Port("sWK1").Write("$$$$$$VV" + body.Length.ToString("X6") + body);
             Assert.Equal("_1.2.003___", (await ap.WaitFor<ApReport>(ClientCode.Report)).ModVersion);
             await ap.WaitFor<ApHeartbeat>(ClientCode.Heartbeat, x => x.ModVersion == "_1.2.003___");
         }
         await using (var ap = await Ap.Start("AP05", fresh: false))
-            Assert.Equal("_1.2.003___", (await ap.WaitFor<ApReportFull>(ClientCode.Register)).Infor.ModVersion);
+            Assert.Equal("_1.2.003___", (await ap.Registered()).Infor.ModVersion);
     }
 
     [Fact]
@@ -99,7 +99,7 @@ public class StartTests
     public async Task HttpGivesTheInfo()
     {
         await using var ap = await Ap.Start("AP06");
-        var register = await ap.WaitFor<ApReportFull>(ClientCode.Register);
+        var register = await ap.Registered();
         var json = await new HttpClient().GetStringAsync("http://127.0.0.1/");
         Assert.Equal(register.ID, JsonDocument.Parse(json).RootElement.GetProperty("id").GetString());
     }
