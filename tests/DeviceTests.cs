@@ -31,6 +31,7 @@ public class DeviceTests
         await ap.Send(register.ID, ServerCode.Configure, config);
         await Ap.Until(() => Reboots() > 0);
         Assert.Equal(1, Reboots());
+        await Ap.Until(() => Leds() == "111", what: "Reboot pattern");
         var saved = JsonNode.Parse(File.ReadAllText("/root/estation/appsettings.json"))!;
         Assert.Equal(("192.0.2.10", 9), (saved["LocalIP"]!.GetValue<string>(), saved["Heartbeat"]!.GetValue<int>()));
         Assert.Equal("server 127.0.0.1 iburst", File.ReadLines("/etc/ntp.conf").First());

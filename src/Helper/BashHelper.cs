@@ -1,5 +1,7 @@
 using Serilog;
 using System.Diagnostics;
+using eStation.Common.Data;
+using eStation.Common.Enum;
 
 namespace eStation.Common.Helper
 {
@@ -33,6 +35,7 @@ namespace eStation.Common.Helper
 
         public static async Task Reboot()
         {
+            DeviceInfo.UpdateStatus(ClientStatus.Reboot);
             await Sync();
             await ExecuteAsync("reboot", Array.Empty<string>());
         }
