@@ -119,10 +119,11 @@ namespace eStation.Common.Controller
                     }
                     wait = 0;
                     var frame = firmware[0];
-                    _serialPort.Write(frame.Data, 0, frame.Data.Length);
-                    // Marks OTA so the next Done() puts the status back to Open; the wait loop
-                    // above holds the next frame until that happens.
+                    // Marks OTA before the write, so the next Done() puts the status back to Open
+                    // even when the ack comes at once; the wait loop above holds the next frame
+                    // until that happens.
                     this.Status = SPStatus.OTA;
+                    _serialPort.Write(frame.Data, 0, frame.Data.Length);
                     firmware.RemoveAt(0);
                     // The first frame does not wait for an acknowledgement, so the status is put
                     // back to Open at once.

@@ -1,6 +1,7 @@
 using eStation.Common.Data;
 using eStation.Common.Entity;
 using eStation.Common.Enum;
+using System.Collections.Concurrent;
 using System.IO.Ports;
 using System.Text;
 
@@ -24,10 +25,15 @@ namespace eStation.Common.Controller
 
         private System.Threading.Timer _timer;
         /// <summary>
-        /// Only serialises the handler's enqueue; DataRead dequeues without taking it.
+        /// Only serialises the handler's enqueue; RecvCache is itself safe for DataRead's dequeue.
         /// </summary>
         private readonly System.Threading.Semaphore _semaphore = new(1, 1);
-        private readonly Queue<string> RecvCache = new();
+        private readonly ConcurrentQueue<string> RecvCache = new();
+        /// <summary>
+        /// Held while Work sets the batch and while a reply or Reset reads and clears it, so the timer,
+        /// the reader and Work take turns.
+        /// </summary>
+        private readonly object _lock = new();
 
         private DataPack Data;
         public RecieveTagsResultEvent RecieveTagResultHandler;
@@ -64,13 +70,16 @@ namespace eStation.Common.Controller
                     Serilog.Log.Warning("SP_BUSY:" + Status.ToString());
                     return false;
                 }
-                this.Data = data;
-                Status = SPStatus.Working;
+                lock (_lock)
+                {
+                    this.Data = data;
+                    Status = SPStatus.Working;
+                }
                 foreach (var frame in data.Frames)
                 {
                     _serialPort.Write(frame.Data, 0, frame.Data.Length);
-                    if (frame.WaitTime > 0) { await Task.Delay(frame.WaitTime); }
                     if (frame.Timeout > 0) { _timer.Change(frame.Timeout * 1000, Timeout.Infinite); }
+                    if (frame.WaitTime > 0) { await Task.Delay(frame.WaitTime); }
                     Serilog.Log.Information($"[{Port}]Send:{Convert.ToHexString(frame.Data)}");
                 }
                 return true;
@@ -83,12 +92,17 @@ namespace eStation.Common.Controller
             }
         }
         /// <summary>
-        /// After an OTA frame this only puts the status back to Open; otherwise it just logs.
+        /// After an OTA frame this only puts the status back to Open; otherwise it logs, and once the
+        /// batch is empty it disarms the timer and puts the status back to Open.
         /// </summary>
         internal void Done(string message = "Done")
         {
             if (Status == SPStatus.OTA) { Status = SPStatus.Open; return; }
             Serilog.Log.Information($"[{Port}]{message}.");
+            lock (_lock)
+            {
+                if (this.Data.Tasks.Count == 0) { _timer.Change(Timeout.Infinite, Timeout.Infinite); Status = SPStatus.Open; }
+            }
         }
         protected override void TimeOut(object value)
         {
@@ -100,23 +114,26 @@ namespace eStation.Common.Controller
         /// </summary>
         public void Reset(string reason, bool clear = false)
         {
-            _timer.Change(Timeout.Infinite, Timeout.Infinite);
-            if (clear && this.Data.Tasks.Count > 0)
+            lock (_lock)
             {
-                var result = new List<TagResult>();
-                foreach (var tag in this.Data.Tasks)
+                _timer.Change(Timeout.Infinite, Timeout.Infinite);
+                if (clear && this.Data.Tasks.Count > 0)
                 {
-                    result.Add(new TagResult { TagId = tag.ID, Token = tag.Token });
+                    var result = new List<TagResult>();
+                    foreach (var tag in this.Data.Tasks)
+                    {
+                        result.Add(new TagResult { TagId = tag.ID, Token = tag.Token });
+                    }
+                    Serilog.Log.Warning($"[{Port}]Reset. FReturn:{result.Count},{reason}.");
+                    RecieveTagResultHandler.Invoke(Port, result);
+                    this.Data.Clear();
                 }
-                Serilog.Log.Warning($"[{Port}]Reset. FReturn:{result.Count},{reason}.");
-                RecieveTagResultHandler.Invoke(Port, result);
-                this.Data.Clear();
+                else
+                {
+                    Serilog.Log.Information($"[{Port}]Reset,{reason}");
+                }
+                Status = SPStatus.Open;
             }
-            else
-            {
-                Serilog.Log.Information($"[{Port}]Reset,{reason}");
-            }
-            Status = SPStatus.Open;
         }
         private void SerialPort_StringReceived(object sender, SerialDataReceivedEventArgs e)
         {
@@ -139,17 +156,21 @@ namespace eStation.Common.Controller
         private async Task DataRead()
         {
             var buffer = new StringBuilder();
+            // The buffer's length after the last dequeue: it waits only while no bytes came and the
+            // last pass took nothing from the buffer.
+            var seen = 0;
             while (true)
             {
                 try
                 {
-                    if (RecvCache.Count == 0) { await Task.Delay(TimeSpan.FromMilliseconds(100)); continue; }
+                    if (RecvCache.Count == 0 && buffer.Length == seen) { await Task.Delay(TimeSpan.FromMilliseconds(100)); continue; }
 
                     while (RecvCache.TryDequeue(out string? value))
                     {
                         if (string.IsNullOrEmpty(value) == false)
                             buffer.Append(value);
                     }
+                    seen = buffer.Length;
 
                     if (buffer.Length == 0) { await Task.Delay(TimeSpan.FromMilliseconds(50)); continue; }
 
@@ -169,7 +190,8 @@ namespace eStation.Common.Controller
                     }
 
                     // Codes that are not listed map to Error; no branch below handles Error, so
-                    // the buffer is just cleared.
+                    // only the 8 chars of the frame are dropped.
+                    var remove = 8;
                     var result = buffer[7] switch
                     {
                         '#' => SPResult.OK,
@@ -196,33 +218,37 @@ namespace eStation.Common.Controller
                         int take = int.Parse(new string(str), System.Globalization.NumberStyles.HexNumber);
 
                         if (buffer.Length < take + 14) { continue; }
+                        remove = take + 14;
                         var chars = new char[take];
                         buffer.CopyTo(14, chars, take);
-                        if (result == SPResult.Data)
+                        lock (_lock)
                         {
-                            var rList = Protocol.GetTagResult(new string(chars));
-                            // Adds the tags that got no result so the handler always sees the full
-                            // batch.
-                            if (rList.Count < Data.Tasks.Count)
+                            if (result == SPResult.Data)
                             {
-                                foreach (var tag in Data.Tasks)
+                                var rList = Protocol.GetTagResult(new string(chars));
+                                // Adds the tags that got no result so the handler always sees the full
+                                // batch.
+                                if (rList.Count < Data.Tasks.Count)
                                 {
-                                    if (rList.FindIndex(x => x.TagId.Equals(tag.ID) && x.Token.Equals(tag.Token)) == -1)
-                                        rList.Add(new TagResult { TagId = tag.ID, Token = tag.Token });
+                                    foreach (var tag in Data.Tasks)
+                                    {
+                                        if (rList.FindIndex(x => x.TagId.Equals(tag.ID) && x.Token.Equals(tag.Token)) == -1)
+                                            rList.Add(new TagResult { TagId = tag.ID, Token = tag.Token });
+                                    }
                                 }
+                                RecieveTagResultHandler?.Invoke(Port, rList);
                             }
-                            RecieveTagResultHandler?.Invoke(Port, rList);
+                            else if (VersionFlag)
+                            {
+                                var mValue = Protocol.GetModVersion(Port, new string(chars));
+                                if (mValue != null)
+                                    RecieveModVersionHandler?.Invoke(Port, mValue.Version);
+                                VersionFlag = false;
+                            }
+                            // Any data or version frame ends the current batch.
+                            Data.Clear();
+                            Done();
                         }
-                        else if (VersionFlag)
-                        {
-                            var mValue = Protocol.GetModVersion(Port, new string(chars));
-                            if (mValue != null)
-                                RecieveModVersionHandler?.Invoke(Port, mValue.Version);
-                            VersionFlag = false;
-                        }
-                        // Any data or version frame ends the current batch.
-                        Data.Clear();
-                        Done();
                     }
                     else if (result == SPResult.OK)
                     {
@@ -236,9 +262,9 @@ namespace eStation.Common.Controller
                     {
                         Reset("PORT_TIME_OUT", true);
                     }
-                    // The whole buffer is dropped after one frame, including any bytes of a
-                    // following frame.
-                    buffer.Clear();
+                    // Only this frame is dropped; the bytes of a following frame wait for the next
+                    // pass.
+                    buffer.Remove(0, remove);
                 }
                 catch (Exception ex)
                 {

@@ -1,6 +1,7 @@
 using eStation.Common.Data;
 using eStation.Common.Entity;
 using eStation.Common.Enum;
+using System.Collections.Concurrent;
 using System.IO.Ports;
 
 namespace eStation.Common.Controller
@@ -16,7 +17,7 @@ namespace eStation.Common.Controller
         public delegate void HeartbeatEvent(int port, TagHeartbeat data);
         private readonly HeartbeatEvent HeartbeatHandler;
 
-        private readonly Queue<byte[]> _recvCache = new();
+        private readonly ConcurrentQueue<byte[]> _recvCache = new();
         private readonly List<byte> _processBuffer = new();
         /// <summary>
         /// The heartbeat frame header: six 0x24 bytes.
@@ -44,7 +45,7 @@ namespace eStation.Common.Controller
         {
             try
             {
-                Task.Delay(100);
+                System.Threading.Thread.Sleep(100);
                 var read_count = _serialPort.Read(ReadBuffer, 0, 4096);
                 if (read_count == 0) { return; }
                 var data = new byte[read_count];
@@ -108,7 +109,7 @@ namespace eStation.Common.Controller
                             else
                             {
                                 _processBuffer.RemoveAt(0);
-                                break;
+                                continue;
                             }
                         }
 
