@@ -148,20 +148,31 @@ public class DeviceTests
         var register = await ap.Registered();
         var phone = Ap.Port("S1");
         await Task.Delay(1000);
-        phone.Clear();
-        var json = JsonSerializer.SerializeToUtf8Bytes(new ApConfig { Server = "127.0.0.1:1883", AutoIP = true, Alias = "42" });
-        var blocks = json.Chunk(194).ToArray();
-        phone.Write(new byte[] { 1, 2, 3, 4, 0xFF, 0x03 }.Concat(json.Length.I2B(4, true)).Concat(blocks.Length.I2B(2, true)).Concat(MD5.HashData(json)).ToArray());
-        await phone.WaitFor(new byte[] { 0xFE, 0, 0, (byte)blocks.Length, 0, 0, 0, 0 });
-        for (var i = 0; i < blocks.Length; i++)
+        async Task Transfer(string alias, int pause)
         {
-            var crc = blocks[i].CRC16_MODBUS();
-            phone.Write(new byte[] { 0xFD, 0 }.Concat((i + 1).I2B(2, true)).Concat(blocks[i]).Concat(crc).ToArray());
-            await phone.WaitFor(new byte[] { 0xFC, 0, 0, (byte)(i + 1), 0, 0, crc[0], crc[1] });
+            phone.Clear();
+            var json = JsonSerializer.SerializeToUtf8Bytes(new ApConfig { Server = "127.0.0.1:1883", AutoIP = true, Alias = alias });
+            var blocks = json.Chunk(194).ToArray();
+            phone.Write(new byte[] { 1, 2, 3, 4, 0xFF, 0x03 }.Concat(json.Length.I2B(4, true)).Concat(blocks.Length.I2B(2, true)).Concat(MD5.HashData(json)).ToArray());
+            await phone.WaitFor(new byte[] { 0xFE, 0, 0, (byte)blocks.Length, 0, 0, 0, 0 });
+            await Task.Delay(pause);
+            for (var i = 0; i < blocks.Length; i++)
+            {
+                var crc = blocks[i].CRC16_MODBUS();
+                phone.Write(new byte[] { 0xFD, 0 }.Concat((i + 1).I2B(2, true)).Concat(blocks[i]).Concat(crc).ToArray());
+                await phone.WaitFor(new byte[] { 0xFC, 0, 0, (byte)(i + 1), 0, 0, crc[0], crc[1] });
+            }
         }
+        await Transfer("42", 0);
         await Ap.Until(() => Reboots() == 1);
         Assert.Equal("42", JsonNode.Parse(File.ReadAllText("/root/estation/appsettings.json"))!["Alias"]!.GetValue<string>());
         Assert.Contains("iface eth0 inet dhcp", File.ReadAllLines("/etc/network/interfaces"));
+
+        // a new transfer within 5 s of the last one's end, pausing 3 s after its header, still completes
+        await Task.Delay(2500);
+        await Transfer("43", 3000);
+        await Ap.Until(() => Reboots() == 2);
+        Assert.Equal("43", JsonNode.Parse(File.ReadAllText("/root/estation/appsettings.json"))!["Alias"]!.GetValue<string>());
 
         phone.Clear();
         phone.Write(new byte[] { 1, 2, 3, 4, 0xFB, 0, 1, 0, 0x00, 0x20 });

@@ -38,7 +38,7 @@ namespace eStation.Common.Controller
         /// <summary>
         /// 待发送数据缓存
         /// </summary>
-        private readonly Queue<byte[]> SendCache = [];
+        private readonly ConcurrentQueue<byte[]> SendCache = [];
         private Action<byte, byte[]> RecvDataHandler;
         private Func<byte, byte[]> RecvCodeHandler;
         private CancellationTokenSource _cancelBleMain;
@@ -105,11 +105,14 @@ namespace eStation.Common.Controller
                 var count = 0;
                 var error = new Exception();
                 var buffer = new List<byte>();
+                // The buffer's length after the last dequeue: it waits only while no bytes came and
+                // the last pass took nothing from the buffer.
+                var seen = 0;
                 while (!_tokenBleMain.IsCancellationRequested)
                 {
                     try
                     {
-                        if (RecvCache.IsEmpty)
+                        if (RecvCache.IsEmpty && buffer.Count == seen)
                         {
                             await Task.Delay(1000, _tokenBleMain);
                             continue;
@@ -122,6 +125,7 @@ namespace eStation.Common.Controller
                             }
                             buffer.AddRange(data);
                         }
+                        seen = buffer.Count;
                         if (_sending)
                         {
                             if (buffer.Count < AckLength)
@@ -137,7 +141,7 @@ namespace eStation.Common.Controller
                             if (SendFlag == BleAckCode.Ok)
                             {
                                 SendTry = 0;
-                                SendCache.Dequeue();
+                                SendCache.TryDequeue(out _);
                                 Log.Information("[BLE]Send_Ack_OK, Now_Send_Count:" + SendCache.Count);
                             }
                             else
@@ -146,7 +150,7 @@ namespace eStation.Common.Controller
                             }
                             if (SendCache.Count > 0)
                             {
-                                _semaphoreSlim.Release(1);
+                                if (_semaphoreSlim.CurrentCount == 0) _semaphoreSlim.Release(1);
                                 _sendTimer?.Change(10000, Timeout.Infinite);
                             }
                             else
@@ -194,7 +198,7 @@ namespace eStation.Common.Controller
                                             {
                                                 SendCache.Enqueue(item);
                                             }
-                                            _semaphoreSlim.Release(1);
+                                            if (_semaphoreSlim.CurrentCount == 0) _semaphoreSlim.Release(1);
                                         }
                                         else
                                         {
@@ -227,7 +231,7 @@ namespace eStation.Common.Controller
                                         SendAck(0x00, EmptyCrc, RecvCount, true);
                                         Log.Information("[BLE]Ready_To_Recv, Length:" + RecvTotalLength + ", Count:" + RecvCount + ", MD5:" + Convert.ToHexString(RecvMd5));
                                         buffer.RemoveRange(0, HeaderLength);
-                                        _recvTimer = new Timer(_ => { ResetRecv("Timeout"); });
+                                        _recvTimer ??= new Timer(_ => { ResetRecv("Timeout"); });
                                         _recvTimer.Change(5000, Timeout.Infinite);
                                         continue;
                                     }
@@ -245,7 +249,7 @@ namespace eStation.Common.Controller
                         }
                         var length = RecvIndex + 1 == RecvCount ? RecvTotalLength - (RecvCount - 1) * PackageLength : PackageLength;
                         Log.Information($"Buffer:{buffer.Count}, RecvIndex:{RecvIndex}, Length:{length}");
-                        if (buffer.Count < length)
+                        if (buffer.Count < length + 6)
                         {
                             continue;
                         }
@@ -328,6 +332,7 @@ namespace eStation.Common.Controller
         public void Stop()
         {
             _cancelBleMain.Cancel();
+            _serialPort.Close();
         }
 
         private void SerialPort_BytesReceived(object sender, SerialDataReceivedEventArgs e)
@@ -451,6 +456,7 @@ namespace eStation.Common.Controller
         /// </summary>
         private void ResetRecv(string value = "")
         {
+            _recvTimer?.Change(Timeout.Infinite, Timeout.Infinite);
             RecvCount = 0;
             RecvIndex = 0;
             RecvTotalLength = 0;

@@ -154,11 +154,11 @@ namespace eStation.Common.Controller
                 {
                     return;
                 }
-                _displayPrev = _display;
                 _led.Display((byte)0, GetCharacter(_display[0]));
                 _led.Display(1, GetCharacter(_display[1]));
                 _led.Display(2, GetCharacter(_display[2]));
                 _led.Display(3, GetCharacter(_display[3]));
+                _displayPrev = _display;
             }
             catch { }
         }
