@@ -37,6 +37,10 @@ public class DeviceTests
         Assert.Equal("server 127.0.0.1 iburst", File.ReadLines("/etc/ntp.conf").First());
         Assert.Equal(new[] { "auto lo", "iface lo inet loopback", "", "auto eth0", "iface eth0 inet static", "address 192.0.2.10",
             "netmask 255.255.255.0", "gateway 192.0.2.1", "hwaddress ether " + register.Infor.MAC }, File.ReadAllLines("/etc/network/interfaces"));
+
+        await ap.Send(register.ID, ServerCode.Configure, new ApConfig { Server = null, AutoIP = true, Heartbeat = 9 });
+        await Ap.Until(() => Reboots() == 2, what: "reboot after a config with no server");
+        Assert.Contains("iface eth0 inet dhcp", File.ReadAllLines("/etc/network/interfaces"));
     }
 
     [Fact]

@@ -28,7 +28,7 @@ namespace eStation.Common.Dummy
             {
                 return false;
             }
-            NextRunTime = NextRunTime.AddSeconds(Duration);
+            NextRunTime = DateTime.Now.AddSeconds(Duration);
             return true;
         }
 

@@ -94,7 +94,6 @@ namespace eStation.Common.Dummy
                     Log.Warning("Invalid_Config_Data");
                     return;
                 }
-                Config = config;
                 if (!config.AutoIP)
                 {
                     if (!RegexIP.IsMatch(config.LocalIP) || !RegexIP.IsMatch(config.Subnet) || !RegexIP.IsMatch(config.Gateway))
@@ -103,9 +102,11 @@ namespace eStation.Common.Dummy
                         return;
                     }
                 }
+                Config = config;
                 if (string.IsNullOrEmpty(config.Server))
                 {
                     Log.Warning("Config_Empty_Server");
+                    config.Server = string.Empty;
                 }
                 string json = JsonSerializer.Serialize(config, Constants.OptionDisplay);
                 Log.Information($"PREV_CONFIG:{File.ReadAllText("/root/estation/appsettings.json")}");

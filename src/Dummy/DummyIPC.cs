@@ -25,17 +25,18 @@ namespace eStation.Common.Dummy
                     {
                         if (!_client.Connected || !_connected)
                         {
+                            _client.Dispose();
                             _client = new Socket(AddressFamily.Unix, SocketType.Stream, ProtocolType.IP);
                             await _client.ConnectAsync(_point);
                             _connected = true;
                             Log.Information("[IPC]Try_Connect:" + _client.Connected);
                         }
-                        await Task.Delay(TimeSpan.FromSeconds(5));
                     }
                     catch
                     {
                         _connected = false;
                     }
+                    await Task.Delay(TimeSpan.FromSeconds(5));
                 }
             });
             Task.Run(async () =>
