@@ -22,7 +22,7 @@ namespace eStation.Common.Controller
         /// <summary>
         /// The heartbeat frame header: six 0x24 bytes.
         /// </summary>
-        private readonly byte[] _h = new byte[] { 0x24, 0x24, 0x24, 0x24, 0x24, 0x24 };
+        private readonly byte[] _header = new byte[] { 0x24, 0x24, 0x24, 0x24, 0x24, 0x24 };
 
         public SpRecvController(SpInfo info, HeartbeatEvent handler, RecieveModVersionEvent version, int baudRate = 115200, Parity parity = Parity.None, int dataBits = 8, StopBits stopBits = StopBits.One) : base(info, version, baudRate, parity, dataBits, stopBits)
         {
@@ -96,7 +96,7 @@ namespace eStation.Common.Controller
                         {
                             // When the header does not match, only one byte is dropped, so the
                             // scan moves to the next 0x24.
-                            if (_processBuffer.Take(6).ToArray().SequenceEqual(_h))
+                            if (_processBuffer.Take(6).ToArray().SequenceEqual(_header))
                             {
                                 result = _processBuffer[6] switch
                                 {

@@ -37,6 +37,6 @@ public class DataPack
  public void Package()
  {
   // Frames stay empty until Package is called; Clear resets them again.
-  Frames = Protocol.F(Tasks.Select(x => x.Data!).ToList());
+  Frames = Protocol.GetTaskFrames(Tasks.Select(x => x.Data!).ToList());
  }
 }

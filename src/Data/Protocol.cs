@@ -19,26 +19,27 @@ public static class Protocol
  public static readonly byte[] CMD_VER_H = { 0x56, 0x4F, 0x54, 0x41, 0x00, 0x00, 0x20, 0x02, 0x01, 0x00, 0x01 };
  public static readonly byte[] CMD_VER_B = { 0x00, 0x00, 0x3A, 0x1C, 0x00, 0x00, 0x00, 0x00, 0x46, 0x33, 0x0D, 0x31, 0x32, 0x33, 0x00, 0xF6, 0x34, 0x35, 0x36, 0x37, 0x38, 0x39, 0x30, 0x61, 0x07, 0x01, 0x00, 0x01, 0x00, 0xED, 0x00, 0x05, 0x00, 0x00 };
 
- private static readonly Func<string, int> HI = t => int.Parse(t, System.Globalization.NumberStyles.HexNumber);
+ private static readonly Func<string, int> HexToInt = t => int.Parse(t, System.Globalization.NumberStyles.HexNumber);
 
  /// <summary>
  /// Reads a hex byte as a negative value: "C8" (200) gives -56, and "00" gives -256, the value
  /// GetTagResult treats as no reply.
  /// </summary>
- private static readonly Func<string, int> R =
+ private static readonly Func<string, int> HexToRfPower =
   t => -(255 - int.Parse(t, System.Globalization.NumberStyles.HexNumber) + 1);
 
  /// <summary>
- /// Subtracts 255, not 256, so 0xFF gives 0 and 0x80 gives -127; TS uses the same mapping.
+ /// Subtracts 255, not 256, so 0xFF gives 0 and 0x80 gives -127; HexToTemperature uses the same
+ /// mapping.
  /// </summary>
- private static readonly Func<byte, int> T = t => t <= 127 ? t : t - 255;
+ private static readonly Func<byte, int> ByteToTemperature = t => t <= 127 ? t : t - 255;
 
  /// <summary>
  /// Builds a header frame plus one body of all tasks joined. Lengths are 3 bytes and counts 2
  /// bytes, both in the I2B order chosen with false. The body timeout is 18 per task with a floor of
  /// 240, e.g. 20 tasks give 360.
  /// </summary>
- internal static DataFrame[] F(List<byte[]> tasks)
+ internal static DataFrame[] GetTaskFrames(List<byte[]> tasks)
  {
   var bytes = new List<byte>();
   tasks.ForEach(x => { bytes.AddRange(x); });
@@ -82,10 +83,10 @@ public static class Protocol
    0, 0
   };
   // The CRC covers only the payload, not the three head bytes.
-  var c = ByteHelper.CRC16_IBM3740(result);
+  var crc = ByteHelper.CRC16_IBM3740(result);
   return head
    .Concat(result)
-   .Concat(c)
+   .Concat(crc)
    .ToArray();
  }
 
@@ -128,8 +129,8 @@ public static class Protocol
 
    // Records are fixed 28-character hex blocks; a trailing partial block is ignored. A parse error
    // stops at that record and keeps the ones before it.
-   var ix = data.Length / 28;
-   for (var i = 0; i < ix; i++)
+   var count = data.Length / 28;
+   for (var i = 0; i < count; i++)
    {
     try
     {
@@ -137,8 +138,8 @@ public static class Protocol
      var tag = new TagResult
      {
       TagId = single[..12],
-      RfPower = R(single.Substring(12, 2)),
-      Token = HI(single.Substring(22, 4))
+      RfPower = HexToRfPower(single.Substring(12, 2)),
+      Token = HexToInt(single.Substring(22, 4))
      };
      // RfPower -256 marks a tag with no reply, so battery, version, status and temperature stay
      // unset.
@@ -147,7 +148,7 @@ public static class Protocol
       tag.Battery = Convert.ToByte(single.Substring(14, 2), 16);
       tag.Version = Convert.ToByte(single.Substring(16, 2), 16);
       tag.Status = Convert.ToByte(single.Substring(18, 2), 16);
-      tag.Temperature = TS(single[26..]);
+      tag.Temperature = HexToTemperature(single[26..]);
       // Battery readings outside 15 to 35 are reported as 0.
       if (tag.Battery is < 15 or > 35)
        tag.Battery = 0;
@@ -185,7 +186,7 @@ public static class Protocol
    Battery = data[10],
    Version = data[11],
    Status = data[13],
-   Temperature = T(data[14]),
+   Temperature = ByteToTemperature(data[14]),
    Token = ByteHelper.B2I(data[15..17], false),
    Factory = (byte)((data[17] & 0b1111_0000) >> 4),
    Size = (byte)(data[17] & 0b1111),
@@ -211,7 +212,7 @@ public static class Protocol
   };
  }
 
- private static int TS(string t)
+ private static int HexToTemperature(string t)
  {
   var i = int.Parse(t, System.Globalization.NumberStyles.HexNumber);
   return i <= 127 ? i : i - 255;
@@ -246,23 +247,23 @@ public static class Protocol
   // block index.
   Array.Copy(new byte[] { 0x24, length[0], length[1], length[2], count[0], count[1] }, 0, tempArr, 0, 6);
   Array.Copy(bytes[0..2048], 0, tempArr, 6, 2048);
-  Array.Copy(ByteHelper.CRC16_IBM(bytes[..2048]).ToArray(), 0, tempArr, 2054, 2);
+  Array.Copy(ByteHelper.CRC16_IBM(bytes[..2048]), 0, tempArr, 2054, 2);
   result.Add(new DataFrame(tempArr, 50));
 
 
-  var tc1 = new byte[] { 0x24, 0x00, 0x08, 0x00 };
+  var blockHead = new byte[] { 0x24, 0x00, 0x08, 0x00 };
   // Every block frame is 2056 bytes: a 6-byte header, 2048 data bytes, then a 2-byte CRC.
   for (var i = 1; i < size; i++)
   {
-   var td = bytes[(i * 2048)..((i + 1) * 2048)];
-   var tdArr = new byte[2056];
-   var ch = ByteHelper.CRC16_IBM(td);
-   Array.Copy(tc1, 0, tdArr, 0, 4);
-   Array.Copy(ByteHelper.I2B(i, 2, false).ToArray(), 0, tdArr, 4, 2);
-   Array.Copy(td, 0, tdArr, 6, td.Length);
-   tdArr[^2] = ch[0];
-   tdArr[^1] = ch[1];
-   result.Add(new DataFrame(tdArr, 50));
+   var block = bytes[(i * 2048)..((i + 1) * 2048)];
+   var frame = new byte[2056];
+   var crc = ByteHelper.CRC16_IBM(block);
+   Array.Copy(blockHead, 0, frame, 0, 4);
+   Array.Copy(ByteHelper.I2B(i, 2, false), 0, frame, 4, 2);
+   Array.Copy(block, 0, frame, 6, block.Length);
+   frame[^2] = crc[0];
+   frame[^1] = crc[1];
+   result.Add(new DataFrame(frame, 50));
   }
 
   return result;
@@ -273,17 +274,13 @@ public static class Protocol
   var list = new List<byte[]>();
   foreach (var tag in tags)
   {
-   var tempArr = new byte[]
-   {
-    0x00, 0x00, 0x3A, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x3F, 0x0D, 0xFF, 0xFF, 0xFF, 0x00, 0xF6,
-    0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0x07, 0x01, 0xC0, 0xEF, 0x00, 0xED, 0x00, 0x05
-   };
+   var tempArr = OTA_ESL.ToArray();
    // Each tag ID must be 12 hex characters; its 6 bytes overwrite template positions 3 to 8.
    Array.Copy(Convert.FromHexString(tag), 0, tempArr, 3, 6);
    list.Add(tempArr);
   }
 
-  return F(list).ToList();
+  return GetTaskFrames(list).ToList();
  }
 
  public static List<DataFrame> ESL_OTA(string[] tags, byte[] firmware)
