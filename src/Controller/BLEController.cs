@@ -132,7 +132,7 @@ namespace eStation.Common.Controller
                             {
                                 continue;
                             }
-                            if (buffer[0] != 0xF7 && buffer[0] != 0xF9)
+                            if (buffer[0] != BleCode.ReadDataAck && buffer[0] != BleCode.ReadHeaderAck)
                             {
                                 buffer.RemoveAt(0);
                                 continue;
@@ -184,7 +184,7 @@ namespace eStation.Common.Controller
                             }
                             switch (buffer[4])
                             {
-                                case 0xFB://慢速查询
+                                case BleCode.ReadHeader://慢速查询
                                     {
                                         var cmdCode = buffer.Skip(6).Take(2).ToArray();
                                         var crc = buffer.Skip(8).Take(2).ToArray();
@@ -207,7 +207,7 @@ namespace eStation.Common.Controller
                                         buffer.RemoveRange(0, QueryLength);
                                         continue;
                                     }
-                                case 0xFF:
+                                case BleCode.WriteHeader:
                                     {
                                         if (buffer.Count < HeaderLength)
                                         {
@@ -228,7 +228,7 @@ namespace eStation.Common.Controller
                                         RecvData = new byte[RecvTotalLength];
                                         RecvIndex = 0;
                                         RecvCurrentLength = 0;
-                                        SendAck(0x00, EmptyCrc, RecvCount, true);
+                                        SendAck(BleAckCode.Ok, EmptyCrc, RecvCount, true);
                                         Log.Information("[BLE]Ready_To_Recv, Length:" + RecvTotalLength + ", Count:" + RecvCount + ", MD5:" + Convert.ToHexString(RecvMd5));
                                         buffer.RemoveRange(0, HeaderLength);
                                         _recvTimer ??= new Timer(_ => { ResetRecv("Timeout"); });
@@ -243,7 +243,7 @@ namespace eStation.Common.Controller
                                     }
                             }
                         }
-                        while (buffer.Count > 0 && buffer[0] != 0xFD)
+                        while (buffer.Count > 0 && buffer[0] != BleCode.WriteData)
                         {
                             buffer.RemoveAt(0);
                         }
@@ -261,14 +261,14 @@ namespace eStation.Common.Controller
                         if (!crcA.SequenceEqual(crcB) || index != RecvIndex + 1)
                         {
                             Log.Information($"[BLE][{RecvIndex}]Crc_Err:CrcA:{Convert.ToHexString(crcA)}!=CrcB:{Convert.ToHexString(crcB)} or Index_Err:{index}!={RecvIndex + 1}");
-                            SendAck(0x01, crcB, RecvIndex);
+                            SendAck(BleAckCode.ReSend, crcB, RecvIndex);
                             continue;
                         }
                         Array.Copy(blocks, 0, RecvData, RecvIndex * PackageLength, blocks.Length);
                         RecvIndex++;
                         RecvCurrentLength += blocks.Length;
                         Log.Information("[BLE]Add_Index:" + RecvIndex);
-                        SendAck(0x00, crcA, RecvIndex);
+                        SendAck(BleAckCode.Ok, crcA, RecvIndex);
                         _recvTimer.Change(5000, Timeout.Infinite);
                         if (RecvTotalLength != RecvCurrentLength)
                         {
@@ -282,7 +282,7 @@ namespace eStation.Common.Controller
                             ResetRecv("RECV_OK");
                             continue;
                         }
-                        SendAck(0x03, crcA, RecvIndex);
+                        SendAck(BleAckCode.Md5Error, crcA, RecvIndex);
                         ResetRecv("RECV_MD5_ERROR: Real:" + Convert.ToHexString(md5) + ", Target:" + Convert.ToHexString(RecvMd5));
                     }
                     catch (Exception e)
@@ -339,7 +339,7 @@ namespace eStation.Common.Controller
         {
             try
             {
-                var length = _serialPort.Read(ReadBuffer, 0, 255);
+                var length = _serialPort.Read(ReadBuffer, 0, ReadBuffer.Length);
                 if (length == 0)
                 {
                     return;
@@ -372,7 +372,7 @@ namespace eStation.Common.Controller
             var count = (data.Length + PackageLength - 1) / PackageLength;
             //整包信息
             var md5 = data.GetBytesMd5();
-            List<byte> items = [0x01, 0x02, 0x03, 0x04, 0xFA, 0x00, ..data.Length.I2B(4, true), ..count.I2B(2, true), ..md5];
+            List<byte> items = [0x01, 0x02, 0x03, 0x04, BleCode.ReadResult, 0x00, ..data.Length.I2B(4, true), ..count.I2B(2, true), ..md5];
             list.Add(items.ToArray());
             //数据分包
             for (var i = 0; i < count; i++)
@@ -380,7 +380,7 @@ namespace eStation.Common.Controller
                 var block = new List<byte>();
                 var body = data.Skip(i * PackageLength).Take(PackageLength).ToArray();
                 var crc = body.CRC16_MODBUS();
-                block.AddRange([0xF8, 0x00, ..(i + 1).I2B(2, true), ..body, ..crc]);
+                block.AddRange([BleCode.ReadData, 0x00, ..(i + 1).I2B(2, true), ..body, ..crc]);
                 list.Add(block.ToArray());
             }
             return list;
@@ -432,9 +432,9 @@ namespace eStation.Common.Controller
         /// <param name="header">是否整包回复</param>
         private void SendAck(byte code, byte[] crc, int index, bool header = false)
         {
-            var invert = header ? 0xFE : 0xFC;
+            var invert = header ? BleCode.WriteHeaderAck : BleCode.WriteDataAck;
             var indexBytes = index.I2B(2, true);
-            var data = new byte[] { (byte)invert, 0x00, indexBytes[1], indexBytes[0], code, 0x00, crc[0], crc[1] };
+            var data = new byte[] { invert, 0x00, indexBytes[1], indexBytes[0], code, 0x00, crc[0], crc[1] };
             Log.Information("[BLE]Ack:" + Convert.ToHexString(data));
             _serialPort.Write(data, 0, data.Length);
         }

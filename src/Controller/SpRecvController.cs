@@ -46,7 +46,7 @@ namespace eStation.Common.Controller
             try
             {
                 System.Threading.Thread.Sleep(100);
-                var read_count = _serialPort.Read(ReadBuffer, 0, 4096);
+                var read_count = _serialPort.Read(ReadBuffer, 0, ReadBuffer.Length);
                 if (read_count == 0) { return; }
                 var data = new byte[read_count];
                 Array.Copy(ReadBuffer, data, read_count);
