@@ -39,7 +39,7 @@ namespace eStation.Common.Controller
         public SPStatus Status { get; protected set; } = SPStatus.Init;
         public int Port { get { return Infor.Port; } }
 
-        public string Name { get { return "/dev/tty" + this.Infor.Name; } }
+        public string Name { get { return DeviceInfo.SpPrefix + this.Infor.Name; } }
 
         protected abstract void BindSerialProt();
 
@@ -53,8 +53,8 @@ namespace eStation.Common.Controller
         /// </summary>
         public SPController(SpInfo info, RecieveModVersionEvent version, int baudRate = 115200, Parity parity = Parity.None, int dataBits = 8, StopBits stopBits = StopBits.One)
         {
-            // The device path is "/dev/tty" plus the port name, the same path that Name returns.
-            _serialPort = new SerialPort("/dev/tty" + info.Name, baudRate, parity, dataBits, stopBits);
+            // The device path is SpPrefix plus the port name, the same path that Name returns.
+            _serialPort = new SerialPort(DeviceInfo.SpPrefix + info.Name, baudRate, parity, dataBits, stopBits);
             Infor = info;
             RecieveModVersionHandler = version;
             BindSerialProt();

@@ -43,7 +43,7 @@ namespace eStation.Common.Dummy
                     Log.Information("NTP_DEFAULT_NOT_FOUND");
                     UpdateNtp(DeviceInfo.NtpDefaultPath, @"192.168.1.92");
                 }
-                Config = DeviceHelper.TryGet<ApConfig>("/root/estation/appsettings.json", false);
+                Config = DeviceHelper.TryGet<ApConfig>(DeviceInfo.ConfigPath, false);
                 Info = DeviceHelper.InitDevice(type, Config);
                 configHandler(Info, Config);
 
@@ -73,8 +73,8 @@ namespace eStation.Common.Dummy
             try
             {
                 Log.Warning("START_REST");
-                File.Copy("/root/estation/appsettings.Default.json", "/root/estation/appsettings.json", true);
-                File.Copy("/etc/network/interfaces.default", "/etc/network/interfaces", true);
+                File.Copy(DeviceInfo.ConfigDefaultPath, DeviceInfo.ConfigPath, true);
+                File.Copy(DeviceInfo.NetDefaultPath, DeviceInfo.NetPath, true);
                 File.Copy(DeviceInfo.NtpDefaultPath, DeviceInfo.NtpPath, true);
                 await BashHelper.Reboot();
             }
@@ -109,14 +109,14 @@ namespace eStation.Common.Dummy
                     config.Server = string.Empty;
                 }
                 string json = JsonSerializer.Serialize(config, Constants.OptionDisplay);
-                Log.Information($"PREV_CONFIG:{File.ReadAllText("/root/estation/appsettings.json")}");
-                File.WriteAllText("/root/estation/appsettings.json", json);
+                Log.Information($"PREV_CONFIG:{File.ReadAllText(DeviceInfo.ConfigPath)}");
+                File.WriteAllText(DeviceInfo.ConfigPath, json);
                 Log.Information($"UPDATE_CONFIG:{json}");
                 int split = config.Server.IndexOf(':');
                 string server = split == -1 ? config.Server : config.Server[..split];
                 UpdateNtp(DeviceInfo.NtpPath, server);
 
-                File.Copy("/etc/network/interfaces.default", "/etc/network/interfaces", true);
+                File.Copy(DeviceInfo.NetDefaultPath, DeviceInfo.NetPath, true);
                 List<string> datas = new List<string>
                 {
                     "auto lo",
@@ -138,7 +138,7 @@ namespace eStation.Common.Dummy
                 }
                 datas.Add($"hwaddress ether {Info.MAC}");
 
-                File.WriteAllLines("/etc/network/interfaces", datas);
+                File.WriteAllLines(DeviceInfo.NetPath, datas);
 
                 callback?.Invoke();
 
@@ -159,7 +159,7 @@ namespace eStation.Common.Dummy
             lock (Locker)
             {
                 Info.ModVersion = modVersion;
-                string file = "/root/estation/TempDummy.dll";
+                string file = DeviceInfo.TempDummyPath;
                 if (File.Exists(file))
                 {
                     File.Delete(file);
